@@ -107,6 +107,25 @@ namespace InstallCustomActionB.Tests
         }
 
         [Fact]
+        public void InstallAndUninstallInTargetFolderKeepIt()
+        {
+            writeFile(Path.Combine(programFilesSonyDir, "viewer", "viewer.exe"), "exe");
+            var state = new Hashtable();
+            var installer = newInstaller();
+            installer.Context.Parameters["AssemblyPath"] = Path.Combine(programFilesSonyDir, "bin", "InstallCustomActionB.dll");
+            installer.Install(state);
+            installer.Commit(state);
+
+            Assert.True(File.Exists(Path.Combine(programFilesSonyDir, "viewer", "viewer.exe")));
+            Assert.True(Directory.Exists(tempSonyDir));
+
+            installer.Uninstall(null);
+
+            Assert.True(File.Exists(Path.Combine(programFilesSonyDir, "viewer", "viewer.exe")));
+            Assert.False(Directory.Exists(tempSonyDir));
+        }
+
+        [Fact]
         public void UninstallRemovesFoldersAndEmptySonyParents()
         {
             writeFile(Path.Combine(root, "install", "viewer", "viewer.exe"), "exe");

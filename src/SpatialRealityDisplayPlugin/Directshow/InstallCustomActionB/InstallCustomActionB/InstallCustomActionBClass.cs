@@ -134,7 +134,7 @@ namespace InstallCustomActionB
             /* とりあえずここでフォルダを作っておく。コピーもする。その後sourceViewerDirを削除する。
              ちゃんとインストールできるなら、viewerフォルダはアンインストールするまで存在しないはず */
             string destViewerDir = getProgramFilesSonyDir();
-            if (sourceViewerDir != Path.Combine(destViewerDir, "viewer"))
+            if (!string.Equals(sourceViewerDir, Path.GetFullPath(Path.Combine(destViewerDir, "viewer")), StringComparison.OrdinalIgnoreCase))
             {
                 // 既に存在したらフォルダ空っぽにしてから再度作る
                 if (Directory.Exists(destViewerDir))
@@ -219,7 +219,7 @@ namespace InstallCustomActionB
             // viewer フォルダのファイルを削除する
             string destViewerDir = getProgramFilesSonyDir();
             string sourceViewerDir = Path.Combine(installDir, "viewer");
-            if (Directory.Exists(destViewerDir) && sourceViewerDir != Path.Combine(destViewerDir, "viewer"))
+            if (Directory.Exists(destViewerDir) && !string.Equals(sourceViewerDir, Path.GetFullPath(Path.Combine(destViewerDir, "viewer")), StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
